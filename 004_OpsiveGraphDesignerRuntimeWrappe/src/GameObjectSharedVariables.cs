@@ -1,0 +1,9 @@
+namespace Opsive.GraphDesigner.Runtime.Wrappers
+{
+    /// <summary>
+    /// A wrapper for the game object shared variables.
+    /// </summary>
+    public class GameObjectSharedVariables : Variables.GameObjectSharedVariables
+    {
+    } // class GameObjectSharedVariables
+} // namespace Opsive.GraphDesigner.Runtime.Wrappers
