@@ -113,7 +113,7 @@ namespace Opsive.BehaviorDesigner.Runtime.Tasks.Decorators
                     var conditionalParentBranch = branchComponents[conditionalComponent.BranchIndex];
                     // When repeatForever is set, the count is ignored and the child is always
                     // restarted unless it failed with endOnFailure set.
-                    if (repeatForever || repeaterComponent.CurrentCount <= repeatCount) {
+                    if (repeatForever || repeaterComponent.CurrentCount < repeatCount) {
                         // With endOnFailure set, a failed child skips the restart and falls
                         // through, ending the repeater with Failure.
                         if (conditionalComponent.Status == TaskStatus.Success ||
