@@ -1,5 +1,6 @@
 using System;
 using BehaviorTreeExample;
+using Opsive.BehaviorDesigner.Runtime;
 using Opsive.BehaviorDesigner.Runtime.Components;
 using Opsive.BehaviorDesigner.Runtime.Tasks;
 using Unity.Entities;
@@ -52,6 +53,13 @@ namespace BehaviorTreeRuntime.Tests
             }
         }
 
-        public void Dispose() => World.Dispose();
+        public void Dispose()
+        {
+            var behaviorTree = BehaviorTree.GetBehaviorTree(Entity);
+            if (behaviorTree != null) {
+                behaviorTree.enabled = false;
+            }
+            World.Dispose();
+        }
     }
 }

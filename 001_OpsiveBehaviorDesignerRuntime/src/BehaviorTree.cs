@@ -40,6 +40,14 @@ namespace Opsive.BehaviorDesigner.Runtime
         }
 
         /// <summary>
+        /// Unregisters the tree.
+        /// </summary>
+        private void OnDisable()
+        {
+            s_BehaviorTreeByEntity.Remove(Entity);
+        }
+
+        /// <summary>
         /// Returns the tree that runs on the entity.
         /// </summary>
         /// <param name="entity">The entity of the tree.</param>
