@@ -27,17 +27,28 @@ namespace BehaviorTreeExample
     {
         private EntityQuery m_Query;
 
+        /// <summary>
+        /// Builds the query used by the system.
+        /// </summary>
+        /// <param name="state">The current state of the system.</param>
         private void OnCreate(ref SystemState state)
         {
             m_Query = SystemAPI.QueryBuilder().WithAllRW<BranchComponent, TaskComponent>().WithAllRW<WaitComponent>().WithAll<WaitFlag, EvaluateFlag>().Build();
         }
 
+        /// <summary>
+        /// Schedules the wait job.
+        /// </summary>
+        /// <param name="state">The current state of the system.</param>
         [BurstCompile]
         private void OnUpdate(ref SystemState state)
         {
             state.Dependency = new WaitJob().ScheduleParallel(m_Query, state.Dependency);
         }
 
+        /// <summary>
+        /// Counts the updates of each running Wait task and ends it with success after its duration.
+        /// </summary>
         [BurstCompile]
         private partial struct WaitJob : IJobEntity
         {

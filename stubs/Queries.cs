@@ -92,8 +92,8 @@ namespace Unity.Entities
 
         public static QueryEnumerable<T1, (T1, Entity)> Query<T1>()
         {
-            var entityManager = s_World.EntityManager;
-            return new QueryEnumerable<T1, (T1, Entity)>(entityManager, e => entityManager.Get<T1>(e), e => (entityManager.Get<T1>(e), e), Keys(typeof(T1)), new List<Type>());
+            var em = s_World.EntityManager;
+            return new QueryEnumerable<T1, (T1, Entity)>(em, e => em.Get<T1>(e), e => (em.Get<T1>(e), e), Keys(typeof(T1)), new List<Type>());
         }
 
         public static QueryEnumerable<(T1, T2), (T1, T2, Entity)> Query<T1, T2>()
