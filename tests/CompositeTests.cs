@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using BehaviorTreeExample;
 using Opsive.BehaviorDesigner.Runtime.Components;
 using Opsive.BehaviorDesigner.Runtime.Tasks;
 using Opsive.BehaviorDesigner.Runtime.Tasks.Composites;
@@ -169,8 +170,12 @@ namespace BehaviorTreeRuntime.Tests
             tree.Add(new UtilitySelectorComponent { Index = 0 });
             tree.Add(new UtilityValueComponent { Index = 1, Value = 0.3f });
             tree.Add(new UtilityValueComponent { Index = 2, Value = 0.8f });
+            // A selector on an entity without utility values fails, even while another entity has them.
+            var withoutValues = TreeBaker.Bake(tree.World, new[] { (-1, 0, typeof(UtilitySelectorFlag)), (0, 0, typeof(LeafFlag)) }, new[] { typeof(UtilitySelectorTaskSystem) });
+            TreeBaker.AddElement(tree.World, withoutValues, new UtilitySelectorComponent { Index = 0 });
             tree.Update();
             Assert.Equal(new[] { TaskStatus.Running, TaskStatus.Inactive, TaskStatus.Queued }, new[] { tree[0], tree[1], tree[2] });
+            Assert.Equal(TaskStatus.Failure, tree.EntityManager.GetBuffer<TaskComponent>(withoutValues)[0].Status);
 
             tree[2] = TaskStatus.Running;
             tree.Buffer<UtilityValueComponent>()[0] = new UtilityValueComponent { Index = 1, Value = 0.9f };

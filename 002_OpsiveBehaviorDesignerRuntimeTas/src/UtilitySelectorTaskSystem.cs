@@ -18,9 +18,7 @@ namespace Opsive.BehaviorDesigner.Runtime.Tasks.Composites
         [BurstCompile]
         private void OnUpdate(ref SystemState state)
         {
-            var entitiesFound = false;
             foreach (var (utilitySelectorComponents, utilityValueComponents, taskComponents, branchComponents, entity) in SystemAPI.Query<DynamicBuffer<UtilitySelectorComponent>, DynamicBuffer<UtilityValueComponent>, DynamicBuffer<TaskComponent>, DynamicBuffer<BranchComponent>>().WithAll<EvaluateFlag>().WithEntityAccess()) {
-                entitiesFound = true;
                 for (int j = 0; j < utilitySelectorComponents.Length; j++) {
                     var utilitySelectorComponent = utilitySelectorComponents[j];
                     var taskComponent = taskComponents[(int)utilitySelectorComponent.Index];
@@ -178,22 +176,20 @@ namespace Opsive.BehaviorDesigner.Runtime.Tasks.Composites
                 }
             }
 
-            // This runs only when no entity matched the query above, for example when there is no
+            // This runs on the entities that the query above skips because they have no
             // UtilityValueComponent buffer. A queued selector without a child list cannot choose a
             // child, so it fails.
-            if (!entitiesFound) {
-                foreach (var (utilitySelectorComponents, taskComponents, branchComponents) in SystemAPI.Query<DynamicBuffer<UtilitySelectorComponent>, DynamicBuffer<TaskComponent>, DynamicBuffer<BranchComponent>>().WithAll<UtilitySelectorFlag, EvaluateFlag>()) {
-                    for (int i = 0; i < utilitySelectorComponents.Length; i++) {
-                        var utilitySelectorComponent = utilitySelectorComponents[i];
-                        var taskComponent = taskComponents[(int)utilitySelectorComponent.Index];
-                        if (taskComponent.Status == TaskStatus.Queued && !utilitySelectorComponent.UtilityItems.IsCreated) {
-                            // Without the blob asset being created the task is unable to find the highest priority child.
-                            taskComponent.Status = TaskStatus.Failure;
-                            taskComponents[(int)utilitySelectorComponent.Index] = taskComponent;
-                            var branchComponent = branchComponents[(int)taskComponent.BranchIndex];
-                            branchComponent.NextIndex = taskComponent.ParentIndex;
-                            branchComponents[(int)taskComponent.BranchIndex] = branchComponent;
-                        }
+            foreach (var (utilitySelectorComponents, taskComponents, branchComponents) in SystemAPI.Query<DynamicBuffer<UtilitySelectorComponent>, DynamicBuffer<TaskComponent>, DynamicBuffer<BranchComponent>>().WithAll<UtilitySelectorFlag, EvaluateFlag>().WithNone<UtilityValueComponent>()) {
+                for (int i = 0; i < utilitySelectorComponents.Length; i++) {
+                    var utilitySelectorComponent = utilitySelectorComponents[i];
+                    var taskComponent = taskComponents[(int)utilitySelectorComponent.Index];
+                    if (taskComponent.Status == TaskStatus.Queued && !utilitySelectorComponent.UtilityItems.IsCreated) {
+                        // Without the blob asset being created the task is unable to find the highest priority child.
+                        taskComponent.Status = TaskStatus.Failure;
+                        taskComponents[(int)utilitySelectorComponent.Index] = taskComponent;
+                        var branchComponent = branchComponents[(int)taskComponent.BranchIndex];
+                        branchComponent.NextIndex = taskComponent.ParentIndex;
+                        branchComponents[(int)taskComponent.BranchIndex] = branchComponent;
                     }
                 }
             }
